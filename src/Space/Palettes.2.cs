@@ -189,7 +189,36 @@ namespace SimpleOrbit.Space
                 NebulaA=L(0.55f,0.20f,0.92f), NebulaB=L(0.80f,0.18f,0.55f), Core=L(0.92f,0.7f,1f), Haze=L(0.35f,0.2f,0.55f),
                 StarTint=L(0.96f,0.92f,1f), Nebula=1.3f, Dust=0.6f, BandChance=0f, StarBright=1.1f,
                 Galaxy=0.6f, GalaxyTint=L(0.9f,0.8f,1f), GalaxyWidth=0.14f, Rift=0.7f },
+            // 0.2.24: shown only when every synced player has them (AutoLook's extended pick).
+            new SkyPalette { IsLook=true, Name="ScarletShoal", Blurb="scarlet and coral nebula shoals, a dense swarm of warm stars, a dark red-brown asteroid belt low over the horizon",
+                NebulaA=L(0.92f,0.18f,0.16f), NebulaB=L(0.70f,0.34f,0.22f), Core=L(1f,0.70f,0.55f), Haze=L(0.45f,0.14f,0.12f),
+                StarTint=L(1f,0.90f,0.84f), Nebula=1.1f, Dust=0.55f, BandChance=0.6f, Stars=1.3f, StarBright=1.1f,
+                Belt=0.9f, BeltTint=L(0.55f,0.34f,0.28f), BeltLat=12f },
+            new SkyPalette { IsLook=true, Name="PearlCurrent", Blurb="pale pearl and lilac currents, soft white stars, a milky galaxy band and a pearly ringed planet",
+                NebulaA=L(0.82f,0.80f,0.90f), NebulaB=L(0.52f,0.50f,0.72f), Core=L(1f,0.97f,0.95f), Haze=L(0.38f,0.37f,0.46f),
+                StarTint=L(0.97f,0.97f,1f), Nebula=0.85f, Dust=0.35f, BandChance=0.8f,
+                Galaxy=0.5f, GalaxyTint=L(0.95f,0.93f,1f), GalaxyWidth=0.13f, Rift=0.3f,
+                Planet=new PlanetLook { BandA=L(0.93f,0.91f,0.88f), BandB=L(0.80f,0.78f,0.84f), BandC=L(0.66f,0.63f,0.74f),
+                    RingA=L(0.95f,0.94f,0.97f), RingB=L(0.72f,0.70f,0.80f), RadiusDeg=2.8f,
+                    RingInner=1.4f, RingOuter=2.5f, OpenDeg=18f, TiltDeg=24f, Bands=0.6f } },
         };
+
+        // The original ten looks; the legacy pick is taken over these, whatever is added after.
+        private const int LegacyLooks = 10;
+
+        /// <summary>
+        /// The look for a moon with SpaceLooks on: a vanilla moon keeps its own look; any other
+        /// moon keeps the legacy pick from the original ten, unless extended (every synced player
+        /// has the newer looks), when two in twelve of them, by other bits of the seed, show one of
+        /// the looks added after the ten.
+        /// </summary>
+        internal static SkyPalette AutoLook(string key, int seed, bool extended)
+        {
+            if (key != null && VanillaLook.TryGetValue(key, out string name)) return SkyByName(name);
+            int roll = (int)(((uint)seed >> 20) % (uint)(LegacyLooks + 2));
+            if (extended && roll >= LegacyLooks) return Looks[roll];
+            return Looks[((seed >> 8) & int.MaxValue) % LegacyLooks];
+        }
 
         // Vanilla moon (lowercase key) -> its designed look name.
         internal static readonly Dictionary<string, string> VanillaLook = new Dictionary<string, string>
