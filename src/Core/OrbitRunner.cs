@@ -74,6 +74,7 @@ namespace SimpleOrbit.Core
             try { TravelRumble.Reset(); } catch { }
             try { RouteClock.Reset(); } catch { }
             try { LadderAssist.Reset(); } catch { }
+            try { ZeroG.Reset(OrbitState.Local); JetpackMask.Reset(); } catch { }
             try { LookCache.Clear(); } catch { }
             // Shutdown also clears peer models and the host's space look.
             try { OrbitNet.Shutdown("lobby closed / scene change"); } catch { }

@@ -81,7 +81,7 @@ namespace SimpleOrbit.Features
             SkyPalette sky = null;
             // Sky precedence: explicit choice, auto look, the known scheme's sky, then a seeded
             // pick. Each later step runs only if the earlier one gave null.
-            if (LookSync.Palette != SkyPaletteChoice.FromMoon)
+            if (LookSync.Palette != SkyPaletteChoice.Auto)
                 sky = Palettes.SkyByName(LookSync.Palette.ToString());
             if (sky == null && LookSync.Looks)
                 sky = Palettes.AutoLook(matchKey ?? clean, seed, LookSync.ExtendedRoster);

@@ -736,6 +736,18 @@ namespace SimpleOrbit.Features
         }
 
         /// <summary>
+        /// A teleport of the local player ends weightless flight with a hard stop: no drift is
+        /// carried to where the player lands, and the body stands upright again.
+        /// </summary>
+        internal static void NoteTeleport(bool allowInteractTrigger)
+        {
+            var p = OrbitState.Local;
+            if (!ZeroG.Active || p == null) return;
+            ZeroG.Reset(p);
+            if (ZeroG.NeedsUpright(p)) ZeroG.StandUpright(p, "teleported");
+        }
+
+        /// <summary>
         /// Any teleport while the door is open means the player moved from OUTSIDE the ship to
         /// somewhere else - eject, EVA, elevator / scrap / shelter snap / retrieve, landing,
         /// terminal, routing, death, state reset. Close the door exactly once. No per-frame work,

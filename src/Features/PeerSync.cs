@@ -22,6 +22,7 @@ namespace SimpleOrbit.Features
         // feed kinds
         internal const byte FPos = 1, FRot = 2, FRotFull = 3, FAnim = 4, FSpecial = 5,
                             FJump = 6, FLand = 7, FPhysSet = 8, FPhysRemove = 9;
+        internal const byte FJetpack = 10;
 
         // Feed needs the mod on and at least one other modded peer.
         internal static bool FeedOn => OrbitNet.On && OrbitNet.AnyModdedPeer;
@@ -125,6 +126,13 @@ namespace SimpleOrbit.Features
                 w.Write(inE);
                 w.Write(inS);
             });
+
+        /// <summary>
+        /// The masked owner's jetpack switch, by the item's network id; receivers hand it to
+        /// JetpackMask.ApplyRemote.
+        /// </summary>
+        internal static void FeedJetpack(JetpackItem jp, bool onOff, bool buttonDown)
+            => Feed(FJetpack, w => { w.Write(jp.NetworkObjectId); w.Write(onOff); w.Write(buttonDown); });
 
         internal static void FeedPhysRemove(Vector3 pos, bool removeOverride, bool removeBoth, bool inE, bool inS)
             => Feed(FPhysRemove, w =>

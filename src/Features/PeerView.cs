@@ -159,6 +159,13 @@ namespace SimpleOrbit.Features
                         Exec(p, () => p.UpdatePlayerPhysicsParentClientRpc(pos, new NetworkObjectReference(no), ov, inE, inS));
                     break;
                 }
+                case PeerSync.FJetpack:
+                {
+                    ulong id = r.ReadUInt64();
+                    bool on = r.ReadBoolean(), down = r.ReadBoolean();
+                    JetpackMask.ApplyRemote(p, id, on, down);
+                    break;
+                }
                 case PeerSync.FPhysRemove:
                 {
                     Vector3 pos = PeerSync.RV(r);

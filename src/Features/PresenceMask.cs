@@ -334,7 +334,7 @@ namespace SimpleOrbit.Features
 
             // The panel pose is never used for a start near the door; that case uses the last
             // inside spot instead.
-            if (!nearDoor && ModConfig.OthersSeeYouAt.Value == PresenceSpot.ButtonPanel && TryPanelPose(sor, p, pressed, out Vector3 standW, out Vector3 faceW))
+            if (!nearDoor && ModConfig.OthersSeeYouAt.Value == MaskSpot.ButtonPanel && TryPanelPose(sor, p, pressed, out Vector3 standW, out Vector3 faceW))
             {
                 PoseLocal = ship.InverseTransformPoint(standW);
                 Vector3 local = ship.InverseTransformDirection(faceW); // local yaw = atan2(x, z)

@@ -193,6 +193,10 @@ internal static class ZeroG
                 // Leaving weightlessness carries the floating speed into normal movement.
                 float cvx = _vx, cvy = _vy, cvz = _vz;
                 ZeroGMath.CarryOver(ref cvx, ref cvy, ref cvz, 8f);
+                // The flight is over: the jetpack and the force containers are cleared, the
+                // body righted; the carried speed is set again below.
+                ClearForces(p);
+                if (NeedsUpright(p)) StandUpright(p, "gravity back");
                 Active = false;
                 _vx = _vy = _vz = 0f;
                 _firing = false;
