@@ -57,6 +57,22 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
+
+        // Another mod of the run, listed but not loaded here.
+        public static void List(string guid, string name = null) =>
+            PluginInfos[guid] = new PluginInfo { Metadata = new BepInPlugin(guid, name ?? guid, "1.0.0") };
+
+        // As BepInEx does: the plug-in is listed, then made a component of the manager object,
+        // which runs its Awake.
+        public static BaseUnityPlugin Load(Type pluginType)
+        {
+            var meta = (BepInPlugin)Attribute.GetCustomAttribute(pluginType, typeof(BepInPlugin));
+            PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta };
+            var manager = UnityEngine.GameObject.Find("BepInEx_Manager") ?? new UnityEngine.GameObject("BepInEx_Manager");
+            var plugin = (BaseUnityPlugin)manager.AddComponent(pluginType);
+            PluginInfos[meta.GUID] = plugin.Info;
+            return plugin;
+        }
     }
 }
 
@@ -224,6 +240,7 @@ namespace BepInEx.Configuration
         }
 
         public IEnumerable<ConfigDefinition> Keys => _entries.Values.Select(e => e.Definition);
+        public ConfigEntryBase this[ConfigDefinition key] => _entries[(key.Section, key.Key)];
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));

@@ -170,6 +170,14 @@ namespace Unity.Netcode
         public NetworkObject NetworkObject => GetComponent<NetworkObject>();
         public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
 
+        // The transport's dispatch of a received RPC: the body runs in the Execute stage.
+        public void ReceiveRpc(Action body)
+        {
+            var was = __rpc_exec_stage;
+            __rpc_exec_stage = __RpcExecStage.Execute;
+            try { body(); } finally { __rpc_exec_stage = was; }
+        }
+
         // True while the body runs as the sender's call, not as a replay.
         protected bool Sending => __rpc_exec_stage == __RpcExecStage.Send;
     }

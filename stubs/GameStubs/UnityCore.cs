@@ -16,7 +16,7 @@ namespace UnityEngine
     public class Object
     {
         internal bool _destroyed;
-        public string name { get; set; } = "";
+        public virtual string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
 
         static bool IsNull(Object o) => (object)o == null || o._destroyed;
@@ -85,6 +85,8 @@ namespace UnityEngine
             foreach (var t in components) AddComponent(t);
         }
 
+        public static GameObject Find(string name) => Live.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
+
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => _active = value;
@@ -103,7 +105,6 @@ namespace UnityEngine
                 foreach (var need in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
                     if (need != null && GetComponent(need) == null) AddComponent(need);
             var c = (Component)Activator.CreateInstance(type, true);
-            c.name = name;
             Attach(c);
             if (c is MonoBehaviour mb) mb.SendMessage("Awake");
             return c;
@@ -153,7 +154,6 @@ namespace UnityEngine
             {
                 if (c is Transform) continue;
                 var cc = (Component)Activator.CreateInstance(c.GetType(), true);
-                cc.name = c.name;
                 go.Attach(cc);
                 map[c] = cc;
             }
@@ -177,6 +177,7 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject?.transform;
+        public override string name { get => gameObject != null ? gameObject.name : base.name; set { if (gameObject != null) gameObject.name = value; else base.name = value; } }
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
 
         internal virtual void Kill()
