@@ -1,0 +1,39 @@
+using System.IO;
+using System.Linq;
+using BepInEx;
+using Unity.Netcode;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// The plug-in is loaded once per test run, as BepInEx loads it once per game; each test gets a
+// new lobby: the old scene is destroyed (the runner restores everything), the config goes back
+// to its defaults, and the ship scene starts again.
+internal static class Game
+{
+    public static readonly string Dir = Path.Combine(Path.GetTempPath(), "simpleorbit-tests-" + System.Environment.ProcessId);
+    static bool _loaded;
+
+    public static ShipScene New()
+    {
+        if (!_loaded)
+        {
+            _loaded = true;
+            BepInEx.Logging.ManualLogSource.Echo = false;
+            return ShipScene.Start(Dir, 0, true);
+        }
+        foreach (var t in Object.FindObjectsOfType<Transform>(true))
+            if (t != null && t.parent == null && t.name != "BepInEx_Manager" && t.name != "NetworkManager") Object.Destroy(t.gameObject);
+        var cfg = ((BaseUnityPlugin)SimpleOrbit.Plugin.Instance).Config;
+        foreach (var k in cfg.Keys.ToArray()) cfg[k].BoxedValue = cfg[k].DefaultValue;
+        GameRpc.Sent.Clear();
+        return ShipScene.Build(NetworkManager.Singleton, 0);
+    }
+
+    public static void Set(string key, object value)
+    {
+        var cfg = ((BaseUnityPlugin)SimpleOrbit.Plugin.Instance).Config;
+        cfg[cfg.Keys.First(k => k.Key == key)].BoxedValue = value;
+    }
+}
