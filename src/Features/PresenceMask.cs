@@ -203,6 +203,8 @@ namespace SimpleOrbit.Features
             Plugin.Logger.LogInfo($"[Mask] real position resumes ({why}; {_dropped} vanilla message(s) held back while masked)");
 
             if (p == null) return;
+            // The jetpack's switching was held back from vanilla while masked.
+            JetpackMask.Reconcile(p, "mask ended");
 
             // Make the next sync after the resume definitely a FULL one.
             try

@@ -194,10 +194,18 @@ public class GrabbableObject : NetworkBehaviour
         return PhysicsRegion;
     }
 
+    // The holder uses the item: it acts here at once, and the game tells everyone else.
+    public void UseItemOnClient(bool buttonDown = true)
+    {
+        isBeingUsed = buttonDown;
+        ItemActivate(buttonDown, buttonDown);
+        ActivateItemRpc(buttonDown, buttonDown);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ActivateItemRpc(bool onOff, bool buttonDown)
     {
-        if (Sending) { GameRpc.Record(this, nameof(ActivateItemRpc), onOff, buttonDown); if (!IsOwner) return; }
+        if (Sending && IsOwner) { GameRpc.Record(this, nameof(ActivateItemRpc), onOff, buttonDown); return; }
         isBeingUsed = onOff;
         ItemActivate(onOff, buttonDown);
     }
@@ -452,8 +460,9 @@ namespace GameNetcodeStuff
             Vector3 pos = transform.position;
             bool grounded = Physics.Raycast(pos + Vector3.up * 0.1f, Vector3.down, out RaycastHit floor, 0.2f, StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -1, QueryTriggerInteraction.Ignore);
             if (grounded && fallValue <= 0f) { fallValue = 0f; fallValueUncapped = 0f; }
-            else { fallValue = Mathf.Clamp(fallValue - 38f * dt, -38f, 100f); fallValueUncapped -= 38f * dt; }
+            // This frame falls at the speed reached so far; gravity adds to it for the next.
             Vector3 v = Walk + Vector3.up * fallValue + externalForces + externalForceAutoFade;
+            if (!grounded || fallValue > 0f) { fallValue = Mathf.Clamp(fallValue - 38f * dt, -38f, 100f); fallValueUncapped -= 38f * dt; }
             Vector3 next = pos + v * dt;
             if (v.y < 0f && Physics.Raycast(pos + Vector3.up * 0.1f, Vector3.down, out RaycastHit hit, 0.1f - v.y * dt, StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -1, QueryTriggerInteraction.Ignore))
             {

@@ -269,12 +269,7 @@ public sealed class ShipScene
         p.currentlyHeldObjectServer = item;
     }
 
-    // The player uses the held item (the game's own activation, sent as an RPC).
-    public void Use(PlayerControllerB p, bool on)
-    {
-        var item = p.currentlyHeldObjectServer;
-        if (item != null) item.ActivateItemRpc(on, on);
-    }
+    public void Use(PlayerControllerB p, bool on) => p.currentlyHeldObjectServer?.UseItemOnClient(on);
 
     public void Orbit()
     {

@@ -37,3 +37,32 @@ internal static class Game
         cfg[cfg.Keys.First(k => k.Key == key)].BoxedValue = value;
     }
 }
+
+internal static class Peers
+{
+    // A named message as the plug-in frames it: an int32 length, then the payload.
+    public static byte[] Wire(byte[] payload)
+    {
+        var w = new Unity.Netcode.FastBufferWriter(payload.Length + 4, Unity.Collections.Allocator.Temp);
+        w.WriteValueSafe(payload.Length);
+        w.WriteBytesSafe(payload);
+        return w.ToArray();
+    }
+
+    // Client id joins with the plug-in and says hello to this host.
+    public static void Join(ShipScene s, ulong id)
+    {
+        s.Net.Connect(id);
+        s.All[id].isPlayerControlled = true;
+        s.Net.CustomMessagingManager.Receive("SimpleOrbit.Hello", id, Wire(SimpleOrbit.Core.OrbitNet.Payload(w => { })));
+    }
+
+    // Everything sent to client id since the last call: (name, bytes).
+    public static System.Collections.Generic.List<(string Name, byte[] Data)> Drain(ShipScene s, ulong id)
+    {
+        var got = new System.Collections.Generic.List<(string, byte[])>();
+        var q = s.Net.CustomMessagingManager.Outbox;
+        while (q.Count > 0) { var m = q.Dequeue(); if (m.To == id) got.Add((m.Name, m.Data)); }
+        return got;
+    }
+}
