@@ -65,7 +65,7 @@ namespace SimpleOrbit.Features
             MoonSize = ModConfig.MoonSize.Value,
             MoonTop = ModConfig.MoonTopEdge.Value,
             MoonDrift = ModConfig.MoonDrift.Value,
-            SkyRot = ModConfig.SkyRotationSpeed.Value,
+            SkyRot = ModConfig.SkyRotationSpeed.Value * ModConfig.SkyRotationMultiplier.Value,
             Variance = ModConfig.MoonPlacementVariance.Value,
             AzRange = ModConfig.MoonPlacementAzimuthRange.Value,
             HeightRange = ModConfig.MoonPlacementHeightRange.Value,
@@ -104,7 +104,7 @@ namespace SimpleOrbit.Features
         internal static float MoonSize => UsingHost ? _host.MoonSize : ModConfig.MoonSize.Value;
         internal static float MoonTop => UsingHost ? _host.MoonTop : ModConfig.MoonTopEdge.Value;
         internal static float MoonDrift => UsingHost ? _host.MoonDrift : ModConfig.MoonDrift.Value;
-        internal static float SkyRot => UsingHost ? _host.SkyRot : ModConfig.SkyRotationSpeed.Value;
+        internal static float SkyRot => UsingHost ? _host.SkyRot : ModConfig.SkyRotationSpeed.Value * ModConfig.SkyRotationMultiplier.Value;
         internal static bool Variance => UsingHost ? _host.Variance : ModConfig.MoonPlacementVariance.Value;
         internal static float AzRange => UsingHost ? _host.AzRange : ModConfig.MoonPlacementAzimuthRange.Value;
         internal static float HeightRange => UsingHost ? _host.HeightRange : ModConfig.MoonPlacementHeightRange.Value;

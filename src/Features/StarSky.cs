@@ -55,7 +55,7 @@ internal static class StarSky
 
         _since += Time.deltaTime;
         float ease = Ease(_since);
-        float speed = ModConfig.SkyRotationSpeed.Value * ease;
+        float speed = ModConfig.SkyRotationSpeed.Value * ModConfig.SkyRotationMultiplier.Value * ease;
         // Angle wraps into [0, 360) so it never grows unbounded; speed ramps from 0 to the
         // configured rate while Ease climbs to 1.
         _angle = Mathf.Repeat(_angle + speed * Time.deltaTime, 360f);

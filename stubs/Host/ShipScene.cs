@@ -84,6 +84,7 @@ public sealed class ShipScene
     public static ShipScene Build(NetworkManager net, int localIndex)
     {
         var s = new ShipScene { Net = net };
+        while (SceneManager.sceneCount > 0) SceneManager.Unload(SceneManager.GetSceneAt(0).name);
         SceneManager.ActiveScene = SceneManager.Load(ShipSceneName);
 
         var env = new GameObject("Environment");
@@ -153,10 +154,12 @@ public sealed class ShipScene
 
         // The sky: the star sphere, the sun and the planet of the current level.
         var stars = new GameObject("StarSphere"); stars.AddComponent<MeshRenderer>();
+        s.StarSphere = stars;
         var sunContainer = new GameObject("SunAnimContainer");
         var sunTex = Add<MeshRenderer>("SunTexture", sunContainer.transform, new Vector3(0, 300, 800));
         var sunLight = Add<UnityEngine.Rendering.HighDefinition.HDAdditionalLightData>("SunLight", sunContainer.transform, Vector3.zero);
         sunLight.GetComponent<Light>().type = LightType.Directional;
+        new GameObject("LocalFog").AddComponent<UnityEngine.Rendering.HighDefinition.LocalVolumetricFog>();
         var planets = new GameObject("PlanetContainer").transform;
         planets.position = new Vector3(0, -60, 200);
 
