@@ -169,7 +169,7 @@ public sealed class Link
                         else if (net.ConnectedClients.ContainsKey((ulong)m.From)) net.Disconnect((ulong)m.From);
                         Players();
                     }
-                    else for (int i = 0; i < _s.All.Length; i++) _s.All[i].isPlayerControlled = (m.Data[0] & (1 << i)) != 0;
+                    else for (int i = 0; i < _s.All.Length; i++) _s.All[i].isPlayerControlled = i == Index || (m.Data[0] & (1 << i)) != 0;
                     break;
                 case KMagnet: Magnet(r.ReadBoolean(), (ulong)m.From); break;
             }

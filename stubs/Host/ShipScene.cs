@@ -221,6 +221,7 @@ public sealed class ShipScene
             p.gameplayCamera.gameObject.AddComponent<UnityEngine.Rendering.HighDefinition.HDAdditionalCameraData>();
             p.jetpackTurnCompass = Node("JetpackTurnCompass", p.transform, Vector3.zero);
             p.currentVoiceChatAudioSource = Add<AudioSource>("Voice", p.transform, new Vector3(0, 1.6f, 0));
+            p.currentVoiceChatAudioSource.spatialBlend = 1f;
             p.currentVoiceChatAudioSource.gameObject.AddComponent<OccludeAudio>();
             p.currentVoiceChatAudioSource.gameObject.AddComponent<AudioHighPassFilter>().enabled = false;
             p.currentVoiceChatIngameSettings = p.currentVoiceChatAudioSource.gameObject.AddComponent<PlayerVoiceIngameSettings>();
@@ -319,6 +320,7 @@ public sealed class ShipScene
         foreach (var p in All) p.Update();
         foreach (var j in UnityEngine.Object.FindObjectsOfType<JetpackItem>()) j.Update();
         Sor.Update();
+        if (Time.frameCount % 60 == 0) Sor.UpdatePlayerVoiceEffects();
         if (Sor.inShipPhase) Sor.TeleportPlayerInShipIfOutOfRoomBounds();
         // The game's own movement sync, ten times a second.
         if (++_syncFrame % 6 == 0 && Local.isPlayerControlled && !Local.isPlayerDead)
@@ -330,6 +332,7 @@ public sealed class ShipScene
 
         var runner = SimpleOrbitRunner;
         runner?.SendMessage("LateUpdate");
+        foreach (var p in All) p.currentVoiceChatIngameSettings?.LateUpdate();
         UnityEngine.GUI.Drawn.Clear();
         runner?.SendMessage("OnGUI");
         Keyboard.current.EndFrame();

@@ -15,7 +15,17 @@ internal static class Game
     public static readonly string Dir = Path.Combine(Path.GetTempPath(), "simpleorbit-tests-" + System.Environment.ProcessId);
     static bool _loaded;
 
-    public static ShipScene New()
+    // Small bakes and no background prebake keep the worker threads quick.
+    public static ShipScene New(int local = 0, bool server = true)
+    {
+        var s = Scene(local, server);
+        Set("SkyResolution", 256);
+        Set("MoonResolution", 256);
+        Set("PrebakeMoons", false);
+        return s;
+    }
+
+    static ShipScene Scene(int local, bool server)
     {
         if (!_loaded)
         {
@@ -28,7 +38,15 @@ internal static class Game
         var cfg = ((BaseUnityPlugin)SimpleOrbit.Plugin.Instance).Config;
         foreach (var k in cfg.Keys.ToArray()) cfg[k].BoxedValue = cfg[k].DefaultValue;
         GameRpc.Sent.Clear();
-        return ShipScene.Build(NetworkManager.Singleton, 0);
+        var net = NetworkManager.Singleton;
+        net.IsServer = server;
+        net.LocalClientId = (ulong)local;
+        net.ConnectedClientsMap.Clear();
+        net.CustomMessagingManager.Outbox.Clear();
+        if (server) net.Connect(0);
+        Steamworks.SteamClient.IsValid = !server;
+        Steamworks.SteamClient.SteamId = Link.SteamBase + (ulong)local;
+        return ShipScene.Build(net, local);
     }
 
     public static void Set(string key, object value)
@@ -52,6 +70,7 @@ internal static class Peers
     // Client id joins with the plug-in and says hello to this host.
     public static void Join(ShipScene s, ulong id)
     {
+        s.Run(61);
         s.Net.Connect(id);
         s.All[id].isPlayerControlled = true;
         s.Net.CustomMessagingManager.Receive("SimpleOrbit.Hello", id, Wire(SimpleOrbit.Core.OrbitNet.Payload(w => { })));

@@ -15,23 +15,15 @@ public class VisualTests
     // Frames with the bake's worker given real time, until the look is shown.
     static void UntilShown(ShipScene s)
     {
-        for (int i = 0; i < 3000 && (Space == null || !SpaceView.BackdropUp); i++) { s.Frame(); Thread.Sleep(2); }
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while ((Space == null || !SpaceView.BackdropUp) && clock.Elapsed.TotalSeconds < 60) { s.Frame(); Thread.Sleep(2); }
         Assert.NotNull(Space);
-    }
-
-    static ShipScene Small()
-    {
-        var s = Game.New();
-        Game.Set("SkyResolution", 256);
-        Game.Set("MoonResolution", 256);
-        Game.Set("PrebakeMoons", false);
-        return s;
     }
 
     [Fact]
     public void InOrbitTheSkyAndMoonAreBakedShownCachedAndRestoredOnLanding()
     {
-        var s = Small();
+        var s = Game.New();
         UntilShown(s);
         var pbs = Space.sharedProfile.components.OfType<PhysicallyBasedSky>().Single();
         var sky = (Cubemap)pbs.spaceEmissionTexture.value;
@@ -49,7 +41,7 @@ public class VisualTests
         Assert.True(s.Planet.GetComponent<MeshRenderer>().enabled);
 
         // A new lobby over the same moon: loaded from disk, not baked.
-        s = Small();
+        s = Game.New();
         UntilShown(s);
         Assert.True(LookCache.Displayed.CacheHit);
     }
@@ -57,7 +49,7 @@ public class VisualTests
     [Fact]
     public void PhysicsOnlyShowsNoVisualsButTheDoorStillOpens()
     {
-        var s = Small();
+        var s = Game.New();
         Game.Set("OrbitMode", SimpleOrbit.OrbitMode.PhysicsOnly);
         s.Run(120);
         Assert.Empty(Object.FindObjectsOfType<Volume>());
@@ -69,7 +61,7 @@ public class VisualTests
     [Fact]
     public void TheClassicSkyTurnsAtSpeedTimesMultiplierAndThePlanetCirclesUntilLanding()
     {
-        var s = Small();
+        var s = Game.New();
         Game.Set("SpaceStyle", SimpleOrbit.SpaceStyle.Classic);
         s.Run(60 * 20);
         float a = s.StarSphere.transform.eulerAngles.y;
@@ -85,7 +77,7 @@ public class VisualTests
     [Fact]
     public void FogIsOffInOrbitAndBackOnLanding()
     {
-        var s = Small();
+        var s = Game.New();
         var local = Object.FindObjectsOfType<LocalVolumetricFog>().Single();
         s.Run(2);
         Assert.False(local.enabled);
@@ -98,7 +90,7 @@ public class VisualTests
     [Fact]
     public void AShootingStarCrossesTheGeneratedSkyNowAndThen()
     {
-        var s = Small();
+        var s = Game.New();
         Game.Set("ShootingStarGapMinutes", 2f);
         UntilShown(s);
         MeshRenderer streak = null;
@@ -115,7 +107,7 @@ public class VisualTests
     [Fact]
     public void RoutingPlaysTheRumbleWithTheMotorAndShakeThenFadesOut()
     {
-        var s = Small();
+        var s = Game.New();
         s.Run(2);
         s.Route(1); s.Run(90);
         var rumble = Object.FindObjectsOfType<AudioSource>().Where(a => a.isPlaying).ToList();
