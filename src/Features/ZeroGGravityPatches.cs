@@ -11,7 +11,6 @@ using Object = UnityEngine.Object;
 
 namespace SimpleOrbit.Features
 {
-
     // ================================================================ the jetpack ======================================================================
     // While masked, the owner's jetpack toggle goes to SimpleOrbit players through the mod's own sync instead of
     // vanilla's rpc; Reconcile brings both sides back in line with the item's actual state.
