@@ -39,8 +39,6 @@ namespace Unity.Netcode
 
         public bool IsListening { get; set; }
         public bool IsServer { get; set; }
-        public bool IsClient => IsListening;
-        public bool IsHost => IsServer;
         public ulong LocalClientId { get; set; }
         public readonly Dictionary<ulong, NetworkClient> ConnectedClientsMap = new Dictionary<ulong, NetworkClient>();
         public IReadOnlyDictionary<ulong, NetworkClient> ConnectedClients => ConnectedClientsMap;

@@ -186,22 +186,17 @@ namespace UnityEngine
         public int renderQueue { get; set; } = 2000;
 
         public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
-        public Material(Material source) { shader = source.shader; foreach (var p in source._props) _props[p.Key] = p.Value; }
 
         public bool HasProperty(string n) => _props.ContainsKey(n);
         public Color GetColor(string n) => _props.TryGetValue(n, out var v) && v is Color c ? c : default;
         public void SetColor(string n, Color c) => _props[n] = c;
         public float GetFloat(string n) => _props.TryGetValue(n, out var v) && v is float f ? f : 0f;
         public void SetFloat(string n, float f) => _props[n] = f;
-        public void SetInt(string n, int i) => _props[n] = (float)i;
         public Texture GetTexture(string n) => _props.TryGetValue(n, out var v) ? v as Texture : null;
-        public void SetTexture(string n, Texture t) => _props[n] = t;
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Texture mainTexture => GetTexture("_MainTex");
         public void EnableKeyword(string k) => _keywords.Add(k);
         public void DisableKeyword(string k) => _keywords.Remove(k);
         public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
-        public void SetOverrideTag(string tag, string value) => _tags[tag] = value;
         public string GetTag(string tag, bool searchFallbacks) => _tags.TryGetValue(tag, out var v) ? v : "";
     }
 
@@ -233,7 +228,6 @@ namespace UnityEngine
         public void SetPixel(int x, int y, Color c) => Pixels[y * width + x] = c;
         public Color GetPixel(int x, int y) => Pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
         public void SetPixels(Color[] colors) => Array.Copy(colors, Pixels, Math.Min(colors.Length, Pixels.Length));
-        public Color[] GetPixels() => (Color[])Pixels.Clone();
         public Color32[] GetPixels32() => Pixels.Select(c => (Color32)c).ToArray();
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
@@ -331,8 +325,6 @@ namespace UnityEngine
     public class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
-        public Color color { get; set; } = Color.white;
-        public float intensity { get; set; } = 1f;
     }
 
     public struct AnimatorStateInfo
@@ -406,11 +398,6 @@ namespace UnityEngine
     public class AudioListener : Behaviour { }
 
     public class AudioHighPassFilter : Behaviour
-    {
-        public float cutoffFrequency { get; set; } = 5000f;
-    }
-
-    public class AudioLowPassFilter : Behaviour
     {
         public float cutoffFrequency { get; set; } = 5000f;
     }
@@ -543,7 +530,6 @@ namespace UnityEngine.InputSystem
     public class KeyControl
     {
         public bool wasPressedThisFrame { get; internal set; }
-        public bool isPressed { get; internal set; }
     }
 
     public class Keyboard
@@ -557,7 +543,7 @@ namespace UnityEngine.InputSystem
         }
 
         // The host presses a key for one frame, then ends the frame.
-        public void Press(Key key) { this[key].wasPressedThisFrame = true; this[key].isPressed = true; }
-        public void EndFrame() { foreach (var k in _keys.Values) { k.wasPressedThisFrame = false; k.isPressed = false; } }
+        public void Press(Key key) => this[key].wasPressedThisFrame = true;
+        public void EndFrame() { foreach (var k in _keys.Values) k.wasPressedThisFrame = false; }
     }
 }
