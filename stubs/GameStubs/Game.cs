@@ -219,7 +219,6 @@ public class JetpackItem : GrabbableObject
     public bool jetpackBroken;
     public bool streamlineJetpack;
     public float Thrust = 30f;
-    public bool Crashed;
 
     public override void ItemActivate(bool used, bool buttonDown = true)
     {
@@ -247,7 +246,6 @@ public class JetpackItem : GrabbableObject
         if (Physics.Raycast(p.transform.position, forces, out RaycastHit hit, 25f, StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -1, QueryTriggerInteraction.Ignore)
             && forces.magnitude - hit.distance > 50f)
         {
-            Crashed = true;
             p.KillPlayer(forces, true, CauseOfDeath.Gravity);
         }
     }
