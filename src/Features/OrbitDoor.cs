@@ -743,8 +743,8 @@ namespace SimpleOrbit.Features
         {
             var p = OrbitState.Local;
             if (!ZeroG.Active || p == null) return;
-            ZeroG.Reset(p);
             if (ZeroG.NeedsUpright(p)) ZeroG.StandUpright(p, "teleported");
+            ZeroG.Reset(p);
         }
 
         /// <summary>

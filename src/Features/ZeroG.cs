@@ -193,10 +193,11 @@ internal static class ZeroG
                 // Leaving weightlessness carries the floating speed into normal movement.
                 float cvx = _vx, cvy = _vy, cvz = _vz;
                 ZeroGMath.CarryOver(ref cvx, ref cvy, ref cvz, 8f);
-                // The flight is over: the jetpack and the force containers are cleared, the
-                // body righted; the carried speed is set again below.
-                ClearForces(p);
+                // The flight is over: the body is righted (the server told while jetpack mode is
+                // still held), then the jetpack and the force containers are cleared; the carried
+                // speed is set again below.
                 if (NeedsUpright(p)) StandUpright(p, "gravity back");
+                ClearForces(p);
                 Active = false;
                 _vx = _vy = _vz = 0f;
                 _firing = false;

@@ -39,6 +39,8 @@ public class ZeroGTests
         Assert.False(ZeroG.Active);
         Assert.False(s.Jetpack.jetpackActivated);
         Assert.Equal(0f, s.Local.transform.localEulerAngles.x, 3);
+        // Jetpack mode was held: the server is told once that the player left it.
+        Assert.Single(GameRpc.Sent, l => l.Contains("DisableJetpackModeServerRpc"));
     }
 
     [Fact]
