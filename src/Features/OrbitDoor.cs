@@ -337,6 +337,8 @@ namespace SimpleOrbit.Features
                 // The door is closed before the kill with putInside false, so the dying player is
                 // not teleported back inside first.
                 Close(sor, p, putInside: false, why: "fell (kill)", broadcast: true);
+                // Weightless flight ends first, or its own block would refuse this gravity death.
+                ZeroG.Reset(p);
                 p.KillPlayer(Vector3.zero, false, CauseOfDeath.Gravity);
             }
             else

@@ -44,9 +44,13 @@ public class DoorTests
         Assert.Contains(s.Hud.Tips, t => t.Contains("Back inside"));
         Assert.False(Closed(s));
 
+        // Under Kill a drift past SafetyDistance kills, though the player is weightless out there.
         Game.Set("FallBehaviour", SimpleOrbit.FallMode.Kill);
-        s.Local.transform.position = new Vector3(10, -10, 0); s.Run(2);
+        Game.Set("SafetyDistance", 100f);
+        s.Local.transform.position = new Vector3(70, 3, 0); s.Run(2);
+        s.Local.transform.position = new Vector3(150, 3, 0); s.Run(2);
         Assert.True(s.Local.isPlayerDead);
+        Assert.Contains(GameRpc.Sent, l => l.EndsWith("KillPlayerServerRpc(Gravity)"));
         Assert.True(Closed(s));
     }
 
