@@ -21,6 +21,15 @@ public static class GameRpc
         Sent.Add($"{who.name}: {rpc}({string.Join(", ", args)})");
         OnSent?.Invoke(who, rpc, args);
     }
+
+    // A ServerRpc with one bool as it arrives at the server: its handler runs with the caller as
+    // the sender.
+    public static void Serve(Action<NetworkBehaviour, FastBufferReader, __RpcParams> handler, NetworkBehaviour target, bool value, ulong sender)
+    {
+        var w = new FastBufferWriter(1, Unity.Collections.Allocator.Temp);
+        w.WriteValueSafe(in value);
+        handler(target, new FastBufferReader(w.ToArray()), new __RpcParams { Server = new ServerRpcParams { Receive = new ServerRpcReceiveParams { SenderClientId = sender } } });
+    }
 }
 
 public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Strangulation, Suffocation, Mauling, Gunshots, Crushing, Drowning, Abandoned, Electrocution, Kicking, Burning, Stabbing, Fan, Inertia, Snipped }
@@ -259,7 +268,15 @@ public class AnimatedObjectTrigger : NetworkBehaviour
     public void TriggerAnimation(GameNetcodeStuff.PlayerControllerB playerWhoTriggered)
     {
         boolValue = !boolValue;
-        GameRpc.Record(this, "UpdateAnimServerRpc", boolValue);
+        UpdateAnimServerRpc(boolValue, false, (int)playerWhoTriggered.playerClientId);
+    }
+
+    // The lever asks the server: on the server its handler runs at once, a client's request goes
+    // out (the host example carries it).
+    public void UpdateAnimServerRpc(bool setBool, bool playSecondaryAudios, int playerWhoTriggered)
+    {
+        GameRpc.Record(this, nameof(UpdateAnimServerRpc), setBool);
+        if (IsServer) GameRpc.Serve(__rpc_handler_1461767556, this, setBool, NetworkManager.LocalClientId);
     }
 
     public void UpdateAnimClientRpc(bool setBool, bool playSecondaryAudios = false, int playerWhoTriggered = -1)
@@ -290,6 +307,8 @@ public class VehicleController : NetworkBehaviour
         timeSinceSpringingDriverSeat = 0f;
         if (currentDriver != null) currentDriver.externalForceAutoFade += transform.up * springForce;
     }
+
+    public void Update() => timeSinceSpringingDriverSeat += Time.deltaTime;
 }
 
 public class StartOfRound : NetworkBehaviour

@@ -1,6 +1,7 @@
 // Host example, the network's part: players in several processes on this machine, joined over
 // loopback TCP. The hosting process is the hub: it carries Netcode's named messages, Steam's P2P
-// packets, the game's own position sync, the player list and the server clock between them.
+// packets, the game's own position sync, grabs and drops, magnet and lever requests, the player
+// list and the server clock between them.
 // A stand-in for the game's transport and Steam's relay, not either of them.
 using System;
 using System.Collections.Concurrent;
@@ -16,7 +17,7 @@ using UnityEngine;
 
 public sealed class Link
 {
-    const byte KNamed = 1, KSteam = 2, KPos = 3, KTime = 4, KPlayers = 5, KMagnet = 6;
+    const byte KNamed = 1, KSteam = 2, KPos = 3, KTime = 4, KPlayers = 5, KMagnet = 6, KHold = 7;
     public const ulong SteamBase = 76561190000000000UL;
 
     public int Index { get; private set; }
@@ -171,7 +172,19 @@ public sealed class Link
                     }
                     else for (int i = 0; i < _s.All.Length; i++) _s.All[i].isPlayerControlled = i == Index || (m.Data[0] & (1 << i)) != 0;
                     break;
-                case KMagnet: Magnet(r.ReadBoolean(), (ulong)m.From); break;
+                case KMagnet: AskMagnet(_s, r.ReadBoolean(), (ulong)m.From, r.ReadBoolean()); break;
+                case KHold:
+                {
+                    if (IsHub) ToAll(KHold, m.Data, m.From);
+                    var p = _s.All[r.ReadInt32()];
+                    var item = net.SpawnManager.SpawnedObjects[r.ReadUInt64()].GetComponent<GrabbableObject>();
+                    if (r.ReadBoolean()) { _s.Hold(p, item); break; }
+                    if (item.playerHeldBy != p) break;
+                    item.transform.SetParent(null, true);
+                    item.transform.position = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+                    item.playerHeldBy = null; item.isHeld = false; p.currentlyHeldObjectServer = null;
+                    break;
+                }
             }
         }
     }
@@ -201,6 +214,8 @@ public sealed class Link
 
     void OnGameRpc(NetworkBehaviour who, string rpc, object[] args)
     {
+        // A client's lever pull goes to the server; the server's own ran its handler already.
+        if (rpc == nameof(AnimatedObjectTrigger.UpdateAnimServerRpc) && !IsHub) Send(0, KMagnet, new[] { (byte)((bool)args[0] ? 1 : 0), (byte)1 });
         if (rpc != nameof(GameNetcodeStuff.PlayerControllerB.UpdatePlayerPositionRpc)) return;
         var p = (GameNetcodeStuff.PlayerControllerB)who;
         var pos = (Vector3)args[0];
@@ -212,17 +227,24 @@ public sealed class Link
     // asker as the sender.
     public void Magnet(bool on, ulong from)
     {
-        if (!IsHub) Send(0, KMagnet, new[] { (byte)(on ? 1 : 0) });
+        if (!IsHub) Send(0, KMagnet, new[] { (byte)(on ? 1 : 0), (byte)0 });
         else AskMagnet(_s, on, from);
     }
 
-    public static void AskMagnet(ShipScene s, bool on, ulong from)
+    // The magnet switch or, with lever, the magnet lever's request.
+    public static void AskMagnet(ShipScene s, bool on, ulong from, bool lever = false)
     {
-        var w = new FastBufferWriter(1, Unity.Collections.Allocator.Temp);
-        w.WriteValueSafe(in on);
-        var rpc = new __RpcParams { Server = new ServerRpcParams { Receive = new ServerRpcReceiveParams { SenderClientId = from } } };
-        StartOfRound.__rpc_handler_3212216718(s.Sor, new FastBufferReader(w.ToArray()), rpc);
-        Console.WriteLine($"magnet: client {from} asked {(on ? "on" : "off")}; magnet is {(s.Sor.magnetOn ? "on" : "off")}");
+        if (lever) GameRpc.Serve(AnimatedObjectTrigger.__rpc_handler_1461767556, s.Sor.magnetLever, on, from);
+        else GameRpc.Serve(StartOfRound.__rpc_handler_3212216718, s.Sor, on, from);
+        Console.WriteLine($"magnet: client {from} asked {(lever ? "the lever " : "")}{(on ? "on" : "off")}; magnet is {(s.Sor.magnetOn ? "on" : "off")}, lever {(s.Sor.magnetLever.boolValue ? "on" : "off")}");
+    }
+
+    // This player grabbed (holding) or dropped an item: every other process replays it.
+    public void Held(GameNetcodeStuff.PlayerControllerB p, GrabbableObject item, bool holding)
+    {
+        var at = item.transform.position;
+        byte[] data = Pack(w => { w.Write((int)p.playerClientId); w.Write(item.NetworkObjectId); w.Write(holding); w.Write(at.x); w.Write(at.y); w.Write(at.z); });
+        if (IsHub) ToAll(KHold, data); else Send(0, KHold, data);
     }
 
     public void Show()

@@ -150,7 +150,9 @@ public sealed class ShipScene
         s.Terminal = Add<Terminal>("Terminal", ship, new Vector3(-7, 1, -3));
         s.Cruiser = Add<VehicleController>("CompanyCruiser", ship, new Vector3(-4, 0.5f, 0));
         var magnet = Add<AnimatedObjectTrigger>("MagnetLever", ship, new Vector3(6, 1.2f, 3.8f));
-        Add<InteractTrigger>("MagnetTrigger", magnet.transform, Vector3.zero).hoverTip = "Magnet : [E]";
+        var magnetTrigger = Add<InteractTrigger>("MagnetTrigger", magnet.transform, Vector3.zero);
+        magnetTrigger.hoverTip = "Magnet : [E]";
+        magnetTrigger.onInteract.AddListener(magnet.TriggerAnimation);
 
         // The sky: the star sphere, the sun and the planet of the current level.
         var stars = new GameObject("StarSphere"); stars.AddComponent<MeshRenderer>();
@@ -180,7 +182,6 @@ public sealed class ShipScene
         sor.shipAmbianceAudio = sorGo.AddComponent<AudioSource>();
         sor.shipMotorAudio = Add<AudioSource>("ShipMotor", ship, Vector3.zero);
         sor.shipMotorAudio.clip = AudioClip.Create("ShipMotor", 48000, 1, 48000, false);
-        sor.audioListener = Add<AudioListener>("AudioListener", ship, Vector3.zero);
         sor.randomMapSeed = 12345;
         sor.levels = new[]
         {
@@ -233,6 +234,7 @@ public sealed class ShipScene
         gnm.localPlayerController = s.Local;
         Camera.main = s.Local.gameplayCamera;
         sor.activeCamera = s.Local.gameplayCamera;
+        sor.audioListener = s.Local.gameplayCamera.gameObject.AddComponent<AudioListener>();
 
         // Items on the floor: a jetpack and a flashlight.
         s.Jetpack = Item<JetpackItem>(s, "Jetpack", 1001, new Vector3(-5, 0.3f, -2));
@@ -295,14 +297,17 @@ public sealed class ShipScene
         StartButton.interactable = StopButton.interactable = true;
     }
 
-    // Routing to a moon at the terminal: confirm, then the ship flies for timeToArrive seconds.
+    // Routing to a moon at the terminal: the confirm screen (-2, its confirm option leading to the
+    // level), the confirm, then the ship flies for timeToArrive seconds.
     public void Route(int levelId)
     {
         var confirm = ScriptableObject.CreateInstance<TerminalNode>();
         confirm.buyRerouteToMoon = levelId;
         var ask = ScriptableObject.CreateInstance<TerminalNode>();
+        ask.buyRerouteToMoon = -2;
         ask.terminalOptions = new[] { new CompatibleNoun { result = confirm } };
         Terminal.LoadNewNode(ask);
+        Terminal.LoadNewNode(confirm);
         Sor.ChangeLevelClientRpc(levelId, 0);
         Sor.currentPlanetPrefab = Sor.currentLevel.planetPrefab;
         _arriveAt = Time.time + Math.Max(Sor.currentLevel.timeToArrive, 3f);
@@ -319,6 +324,7 @@ public sealed class ShipScene
 
         foreach (var p in All) p.Update();
         foreach (var j in UnityEngine.Object.FindObjectsOfType<JetpackItem>()) j.Update();
+        Cruiser.Update();
         Sor.Update();
         if (Time.frameCount % 60 == 0) Sor.UpdatePlayerVoiceEffects();
         if (Sor.inShipPhase) Sor.TeleportPlayerInShipIfOutOfRoomBounds();

@@ -86,6 +86,9 @@ public class BakeStoreTests
     public void SavedBakeLoadsBackAndCapPrunesOldestAndOldVersionsGo()
     {
         string dir = Path.Combine(Path.GetTempPath(), "so-bake-" + Path.GetRandomFileName());
+        // The plug-in's own cache folder is put back afterwards.
+        string wasDir = BakeStore.Dir;
+        long wasMax = BakeStore.MaxBytes;
         BakeStore.Dir = dir;
         try
         {
@@ -125,8 +128,8 @@ public class BakeStoreTests
         }
         finally
         {
-            BakeStore.Dir = null;
-            BakeStore.MaxBytes = 512L * 1024 * 1024;
+            BakeStore.Dir = wasDir;
+            BakeStore.MaxBytes = wasMax;
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
         }
     }

@@ -89,7 +89,7 @@ public class MultiplayerTests
     }
 
     [Fact]
-    public void AVoiceFromOutsideReachesTheCabinAsAnIntercomUntilBothAreInside()
+    public void AVoiceBetweenTheCabinAndOutsideGoesByIntercomUntilBothAreInside()
     {
         var s = Game.New();
         var speaker = s.All[1];
@@ -104,5 +104,10 @@ public class MultiplayerTests
         s.Run(2);
         Assert.Equal(1f, voice.spatialBlend);
         Assert.False(voice.GetComponent<AudioHighPassFilter>().enabled);
+        // Heard from outside (through the open door): the ears are on the local player.
+        UnityEngine.InputSystem.Keyboard.current.Press(UnityEngine.InputSystem.Key.O); s.Run(30);
+        s.Local.transform.position = new Vector3(70, 0, 0);
+        s.Run(2);
+        Assert.Equal(0f, voice.spatialBlend);
     }
 }

@@ -31,6 +31,8 @@ public class VisualTests
         Assert.Contains(sky.Data[4][0], b => b > 60);
         Assert.NotNull(pbs.groundColorTexture.value);
         Assert.False(s.Planet.GetComponent<MeshRenderer>().enabled);
+        // The worker saves the bake after the look is up.
+        LookCache.Displayed.Job?.Wait();
         Assert.NotEmpty(Directory.GetFiles(Path.Combine(Game.Dir, "BepInEx", "cache", "SimpleOrbit"), "experimentation-*.sobake"));
         var before = pbs.spaceRotation.value;
         s.Run(120);
@@ -108,8 +110,12 @@ public class VisualTests
     public void RoutingPlaysTheRumbleWithTheMotorAndShakeThenFadesOut()
     {
         var s = Game.New();
+        Game.Set("DebugLogging", true);
         s.Run(2);
-        s.Route(1); s.Run(90);
+        s.Route(1);
+        // The confirm screen already started the next moon's bake.
+        Assert.Contains(BepInEx.Logging.ManualLogSource.Lines, l => l.Contains("pre-generating 56-Vow (route confirm screen)"));
+        s.Run(90);
         var rumble = Object.FindObjectsOfType<AudioSource>().Where(a => a.isPlaying).ToList();
         Assert.Contains(rumble, a => a.clip.name == "ShipMotor");
         Assert.True(s.Hud.Shakes > 0);

@@ -81,6 +81,11 @@ public class ZeroGTests
         Assert.Contains(GameRpc.Sent, l => l.Contains("SetMagnetOnClientRpc(False)"));
         Link.AskMagnet(s, true, 0);
         Assert.True(s.Sor.magnetOn);
+        // The lever's request is judged the same way.
+        Link.AskMagnet(s, true, 1, lever: true);
+        Assert.False(s.Sor.magnetLever.boolValue);
+        Link.AskMagnet(s, true, 0, lever: true);
+        Assert.True(s.Sor.magnetLever.boolValue);
     }
 
     [Fact]
@@ -88,8 +93,13 @@ public class ZeroGTests
     {
         var s = Game.New();
         s.Cruiser.currentDriver = s.Local;
-        s.Cruiser.SpringDriverSeatClientRpc();
-        Assert.Equal(4f * s.Cruiser.springForce, s.Local.externalForceAutoFade.y, 3);
+        for (int i = 0; i < 2; i++)
+        {
+            s.Run(2);
+            s.Local.externalForceAutoFade = Vector3.zero;
+            s.Cruiser.SpringDriverSeatClientRpc();
+            Assert.Equal(4f * s.Cruiser.springForce, s.Local.externalForceAutoFade.y, 3);
+        }
     }
 
     [Fact]
@@ -123,5 +133,13 @@ public class ZeroGTests
         Assert.Contains(Peers.Drain(s, 1), m => m.Name == "SimpleOrbit.Feed");
         Keyboard.current.Press(Key.O); s.Run(30);
         Assert.Contains(GameRpc.Sent, l => l.Contains("ActivateItemRpc(True, True)"));
+
+        // The other way: a modded peer's switch drives this copy of the jetpack it holds.
+        s.Local.DiscardHeldObject();
+        s.Hold(s.All[1], s.Jetpack);
+        s.Jetpack.jetpackActivated = false;
+        var feed = SimpleOrbit.Core.OrbitNet.Payload(w => { w.Write(1); w.Write(PeerSync.FJetpack); w.Write(s.Jetpack.NetworkObjectId); w.Write(true); w.Write(true); });
+        s.Net.CustomMessagingManager.Receive("SimpleOrbit.Feed", 1, Peers.Wire(feed));
+        Assert.True(s.Jetpack.jetpackActivated);
     }
 }
