@@ -542,7 +542,7 @@ namespace GameNetcodeStuff
             item.playerHeldBy = null;
             item.isHeld = false;
             currentlyHeldObjectServer = null;
-            GameRpc.Record(this, placeObject ? "PlaceObjectServerRpc" : "ThrowObjectServerRpc", item.name, item.transform.position, isInElevator, isInHangarShipRoom);
+            if (Sending) GameRpc.Record(this, placeObject ? "PlaceObjectServerRpc" : "ThrowObjectServerRpc", item.name, item.transform.position, isInElevator, isInHangarShipRoom);
         }
 
         public void DisableJetpackControlsLocally() { jetpackControls = false; disablingJetpackControls = false; }

@@ -178,11 +178,12 @@ public sealed class Link
                     if (IsHub) ToAll(KHold, m.Data, m.From);
                     var p = _s.All[r.ReadInt32()];
                     var item = net.SpawnManager.SpawnedObjects[r.ReadUInt64()].GetComponent<GrabbableObject>();
-                    if (r.ReadBoolean()) { _s.Hold(p, item); break; }
-                    if (item.playerHeldBy != p) break;
-                    item.transform.SetParent(null, true);
-                    item.transform.position = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
-                    item.playerHeldBy = null; item.isHeld = false; p.currentlyHeldObjectServer = null;
+                    if (r.ReadBoolean()) _s.Hold(p, item);
+                    else if (item.playerHeldBy == p)
+                    {
+                        var at = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+                        p.ReceiveRpc(() => p.DiscardHeldObject(true, null, at));
+                    }
                     break;
                 }
             }
@@ -215,20 +216,20 @@ public sealed class Link
     void OnGameRpc(NetworkBehaviour who, string rpc, object[] args)
     {
         // A client's lever pull goes to the server; the server's own ran its handler already.
-        if (rpc == nameof(AnimatedObjectTrigger.UpdateAnimServerRpc) && !IsHub) Send(0, KMagnet, new[] { (byte)((bool)args[0] ? 1 : 0), (byte)1 });
+        if (rpc == nameof(AnimatedObjectTrigger.UpdateAnimServerRpc) && !IsHub) Magnet((bool)args[0], (ulong)Index, lever: true);
         if (rpc != nameof(GameNetcodeStuff.PlayerControllerB.UpdatePlayerPositionRpc)) return;
         var p = (GameNetcodeStuff.PlayerControllerB)who;
         var pos = (Vector3)args[0];
         byte[] data = Pack(w => { w.Write((int)p.playerClientId); w.Write(pos.x); w.Write(pos.y); w.Write(pos.z); w.Write((bool)args[1]); w.Write((bool)args[2]); });
-        if (IsHub) ToAll(KPos, data); else Send(0, KPos, data);
+        Share(KPos, data);
     }
 
     // A player asks the server to switch the ship's magnet: the server's handler runs with the
     // asker as the sender.
-    public void Magnet(bool on, ulong from)
+    public void Magnet(bool on, ulong from, bool lever = false)
     {
-        if (!IsHub) Send(0, KMagnet, new[] { (byte)(on ? 1 : 0), (byte)0 });
-        else AskMagnet(_s, on, from);
+        if (!IsHub) Send(0, KMagnet, new[] { (byte)(on ? 1 : 0), (byte)(lever ? 1 : 0) });
+        else AskMagnet(_s, on, from, lever);
     }
 
     // The magnet switch or, with lever, the magnet lever's request.
@@ -244,7 +245,13 @@ public sealed class Link
     {
         var at = item.transform.position;
         byte[] data = Pack(w => { w.Write((int)p.playerClientId); w.Write(item.NetworkObjectId); w.Write(holding); w.Write(at.x); w.Write(at.y); w.Write(at.z); });
-        if (IsHub) ToAll(KHold, data); else Send(0, KHold, data);
+        Share(KHold, data);
+    }
+
+    // What this player did goes to everyone: the hub sends it to all, a client to the hub.
+    void Share(byte kind, byte[] data)
+    {
+        if (IsHub) ToAll(kind, data); else Send(0, kind, data);
     }
 
     public void Show()
