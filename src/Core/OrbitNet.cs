@@ -243,6 +243,12 @@ namespace SimpleOrbit.Core
                 // Only a modded client leaving changes the roster. Anyone else, or a repeat,
                 // returns here.
                 if (!_modded.Remove(clientId)) { return; }
+                // The leaver's stored mask goes too, so it is never replayed onto whoever takes the slot next.
+                GameNetcodeStuff.PlayerControllerB[] all = StartOfRound.Instance != null ? StartOfRound.Instance.allPlayerScripts : null;
+                for (int i = 0; all != null && i < all.Length; i++)
+                {
+                    if (all[i] != null && all[i].actualClientId == clientId) { _lastMask.Remove(i); }
+                }
                 Plugin.Debug("[Sync] modded client " + clientId + " left");
                 BroadcastRoster();
             }

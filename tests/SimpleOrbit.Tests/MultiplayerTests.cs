@@ -29,6 +29,12 @@ public class MultiplayerTests
         Assert.False(s.Door.shipDoorsAnimator.GetBool("Closed"));
         Assert.Contains(Peers.Drain(s, 2), m => m.Name == "SimpleOrbit.Door");
 
+        // A leaver's mask is not replayed to a later joiner.
+        cmm.Receive("SimpleOrbit.Mask", 1, Peers.Wire(OrbitNet.Payload(w => { w.Write(1); w.Write(true); for (int i = 0; i < 3; i++) w.Write(0f); w.Write(true); w.Write(true); w.Write(0f); w.Write(0f); })));
+        s.Net.Disconnect(1);
+        Peers.Join(s, 3);
+        Assert.DoesNotContain(Peers.Drain(s, 3), m => m.Name == "SimpleOrbit.Mask");
+
         Game.Set("SyncWithModdedPlayers", false);
         s.Run(1);
         Assert.False(OrbitNet.On);
