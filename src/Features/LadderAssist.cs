@@ -59,7 +59,7 @@ namespace SimpleOrbit.Features
                         && OrbitState.InOrbitVisual(sor) && !OrbitState.LandingLatched
                         && sor.elevatorTransform != null;
             // _nextTry limits a scan that found nothing to one try every 3 seconds, since _active
-            // is set even when no ladder was taken.
+            // stays false when no ladder was taken.
             if (want && !_active && Time.realtimeSinceStartup >= _nextTry)
                 Enable(sor);
             else if (!want && _active)
@@ -145,9 +145,9 @@ namespace SimpleOrbit.Features
                 _set.Add(t);
                 Plugin.Debug($"[Ladder] enabled {Path(t.transform)}: was {why}{(m.Reparented ? "; moved under " + Path(t.transform.parent) : "")}; bottom y {t.bottomOfLadderPosition.position.y:0.0}, top y {t.topOfLadderPosition.position.y:0.0}");
             }
-            // Set even with nothing found, so Tick does not rescan every frame; the 3 second wait
-            // spaces out the retries.
-            _active = true;
+            // Left false with nothing found, so Tick tries again; the 3 second wait spaces out the
+            // retries.
+            _active = _managed.Count > 0;
             if (_managed.Count == 0)
                 Plugin.Debug("[Ladder] no vanilla ladder trigger found near the ship");
         }
