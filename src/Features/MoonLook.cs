@@ -221,7 +221,7 @@ namespace SimpleOrbit.Features
                 "glacier", "frost", "arctic", "cold" }),
             ("volcanic", new[] { "volcan", "lava", "magma", "ash", "obsidian",
                 "molten", "basalt" }),
-            ("desert", new[] { "desert", "dune", "sand", "arid", "dust", "mining",
+            ("desert", new[] { "desert", "dune", "sand", "arid", " dust", "mining",
                 "mine", "quarry", "canyon", "mesa", "barren", "dry", "wasteland", "crater" }),
             ("ocean", new[] { "ocean", "sea ", "island", "archipelago", "coast",
                 "tidal" }),
@@ -241,8 +241,9 @@ namespace SimpleOrbit.Features
             why = "no hints";
             if (level == null) return "default";
             if (level.levelIncludesSnowFootprints) { why = "snow footprints"; return "snow"; }
-            // Padding with spaces lets entries with a trailing space, like "sea ", match at the
-            // end of the text. A null description concatenates as empty.
+            // Padding with spaces lets entries with a leading or trailing space, like " dust" (not
+            // inside "industrial") or "sea ", match at either end of the text. A null description
+            // concatenates as empty.
             string text = (" " + (level.LevelDescription + " " + level.PlanetName).ToLowerInvariant() + " ");
             foreach (var (hint, words) in HintWords)
                 foreach (string w in words)
