@@ -105,9 +105,9 @@ namespace SimpleOrbit.Features
                 Plugin.Debug("[Door] orbit door " + (eligible ? "AVAILABLE" : "unavailable") +
                     " (" + OrbitState.WhyNotEligible(sor, p) + ")");
             }
-            // the player's actual spot. thisPlayerBody is the visual model, which during an EVA
+            // the player's actual spot, the controller's: thisPlayerBody is the visual model, which during an EVA
             // animation can still be standing in the room while the controller is already flying
-            Vector3 pos = (p.thisPlayerBody != null ? p.thisPlayerBody : p.transform).position;
+            Vector3 pos = p.transform.position;
             bool inRoom = OrbitState.IsInsideRoom(sor, pos);
             // A spot is recorded only when grounded and well inside the room with the 0.9 margin,
             // so a position on the doorway threshold or mid-jump never becomes the put-back
