@@ -32,6 +32,7 @@ namespace SimpleOrbit.Features
         static readonly Dictionary<string, LookEntry> _entries = new Dictionary<string, LookEntry>();
         static readonly List<Texture> _retire = new List<Texture>(); // destroyed on the next frame, nothing references them by then
         static IEnumerator _upload;
+        static Cubemap _building; // the cube _upload is still filling; Clear destroys it with the upload it drops
         static int _canCompress = -1;
 
         // The moon entry backing the level on screen: which level, brightness flips, and moon
@@ -463,6 +464,7 @@ namespace SimpleOrbit.Features
             var cm = new Cubemap(n, GraphicsFormat.R8G8B8A8_SRGB,
                 mips ? TextureCreationFlags.MipChain : TextureCreationFlags.None)
             { name = name, wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear, anisoLevel = 0, hideFlags = HideFlags.DontSave };
+            _building = cm;
             bool small = n <= 512;
             for (int face = 0; face < 6; face++)
             {
@@ -474,6 +476,7 @@ namespace SimpleOrbit.Features
             }
             // makeNoLongerReadable drops the CPU copy once the GPU holds the data.
             cm.Apply(updateMipmaps: mips, makeNoLongerReadable: true);
+            _building = null;
             done(cm);
         }
 
@@ -504,6 +507,7 @@ namespace SimpleOrbit.Features
             {
                 cm = new Cubemap(n, GraphicsFormat.RGBA_DXT1_SRGB, TextureCreationFlags.MipChain)
                 { name = name, wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Trilinear, anisoLevel = 0, hideFlags = HideFlags.DontSave };
+                _building = cm;
             }
             catch (Exception e) { fallback = Refused(e, mips, n); }
             if (fallback == null)
@@ -521,7 +525,7 @@ namespace SimpleOrbit.Features
                 }
                 if (fallback == null)
                 {
-                    try { cm.Apply(updateMipmaps: false, makeNoLongerReadable: true); done(cm); yield break; }
+                    try { cm.Apply(updateMipmaps: false, makeNoLongerReadable: true); _building = null; done(cm); yield break; }
                     catch (Exception e) { fallback = Refused(e, mips, n); }
                 }
                 // A cube refused halfway is destroyed rather than shown; the RGBA retry below then
@@ -646,8 +650,10 @@ namespace SimpleOrbit.Features
         internal static void Clear()
         {
             // Dropping the pending upload first stops a half-done enumerator from later writing
-            // into a freed entry.
+            // into a freed entry; the cube it was filling is destroyed with it.
             _upload = null;
+            if (_building != null) UnityEngine.Object.Destroy(_building);
+            _building = null;
             foreach (var kv in _entries) Free(kv.Value);
             _entries.Clear();
             foreach (var t in _retire) if (t != null) UnityEngine.Object.Destroy(t);
