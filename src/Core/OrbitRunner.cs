@@ -58,15 +58,11 @@ namespace SimpleOrbit.Core
         private void OnDestroy()
         {
             // The runner dies with the game object: put every global change back before that.
-            try
-            {
-                OrbitDoor.Reset();
-                ShipExterior.Reset();
-                StarSky.Restore(StartOfRound.Instance);
-                PlanetOrbit.Restore(StartOfRound.Instance);
-            }
-            catch { }
             // Each restore has its own try, so one failure does not stop the rest.
+            try { OrbitDoor.Reset(); } catch { }
+            try { ShipExterior.Reset(); } catch { }
+            try { StarSky.Restore(StartOfRound.Instance); } catch { }
+            try { PlanetOrbit.Restore(StartOfRound.Instance); } catch { }
             try { SpaceView.Restore(StartOfRound.Instance, "lobby closed / scene change"); } catch { }
             try { ShootingStars.Drop("lobby closed / scene change"); } catch { }
             try { SpaceIntercom.Drop(); } catch { }
@@ -74,7 +70,8 @@ namespace SimpleOrbit.Core
             try { TravelRumble.Reset(); } catch { }
             try { RouteClock.Reset(); } catch { }
             try { LadderAssist.Reset(); } catch { }
-            try { ZeroG.Reset(OrbitState.Local); JetpackMask.Reset(); } catch { }
+            try { ZeroG.Reset(OrbitState.Local); } catch { }
+            try { JetpackMask.Reset(); } catch { }
             try { LookCache.Clear(); } catch { }
             // Shutdown also clears peer models and the host's space look.
             try { OrbitNet.Shutdown("lobby closed / scene change"); } catch { }
