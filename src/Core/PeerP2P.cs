@@ -413,9 +413,9 @@ namespace SimpleOrbit.Core
                 return;
             }
 
-            byte kind = name == "SimpleOrbit.Door" ? KDoor
-                : name == "SimpleOrbit.Mask" ? KMask
-                : name == "SimpleOrbit.Feed" ? KFeed : (byte)0;
+            byte kind = name == OrbitNet.NDoor ? KDoor
+                : name == OrbitNet.NMask ? KMask
+                : name == OrbitNet.NFeed ? KFeed : (byte)0;
             if (kind == 0)
             {
                 return;

@@ -50,7 +50,7 @@ namespace SimpleOrbit.Features
             int idx = MyIdx;
             // The index is copied into a local before the lambda runs, so the payload keeps the
             // value checked above.
-            OrbitNet.Publish("SimpleOrbit.Door", OrbitNet.Payload(w => { w.Write(idx); w.Write(open); }));
+            OrbitNet.Publish(OrbitNet.NDoor, OrbitNet.Payload(w => { w.Write(idx); w.Write(open); }));
             Plugin.Debug($"[Sync] told modded players: door {(open ? "OPEN" : "closed")}");
         }
 
@@ -73,7 +73,7 @@ namespace SimpleOrbit.Features
             // The packet is stored before it is published, so a later joiner gets the same bytes
             // everyone else saw.
             OrbitNet.RememberMask(idx, c);
-            OrbitNet.Publish("SimpleOrbit.Mask", c);
+            OrbitNet.Publish(OrbitNet.NMask, c);
         }
 
         // ─── FEED (modded client -> other modded clients) ─
@@ -85,7 +85,7 @@ namespace SimpleOrbit.Features
             int idx = MyIdx;
             // Layout is index, kind, then body. PeerView.ApplyFeed reads the kind first and the
             // body fields in exactly the order the Feed* methods write them.
-            OrbitNet.Publish("SimpleOrbit.Feed", OrbitNet.Payload(w => { w.Write(idx); w.Write(kind); body(w); }));
+            OrbitNet.Publish(OrbitNet.NFeed, OrbitNet.Payload(w => { w.Write(idx); w.Write(kind); body(w); }));
         }
 
         internal static void FeedPos(Vector3 pos, bool inE, bool inS, bool exhausted, bool grounded)
