@@ -365,7 +365,7 @@ namespace SimpleOrbit.Features
             if (total > 0 && Time.realtimeSinceStartup < e.NextBlendAt) return false;
 
             // Final: the full-detail moon.
-            string tag2 = "SimpleOrbit_Moon_" + e.Info.MoonName;
+            string fullTag = "SimpleOrbit_Moon_" + e.Info.MoonName;
             Action<Cubemap> done = t =>
             {
                 SetMoon(e, t, 2);
@@ -379,12 +379,12 @@ namespace SimpleOrbit.Features
             if (e.FullBc != null)
             {
                 byte[][][] faces = e.FullBc; e.FullBc = null;
-                _upload = UploadBc1(faces, e.Info.MoonRes, tag2, done);
+                _upload = UploadBc1(faces, e.Info.MoonRes, fullTag, done);
             }
             else if (e.FullRgba != null)
             {
                 byte[][] faces = e.FullRgba; e.FullRgba = null;
-                _upload = UploadRgba(faces, e.Info.MoonRes, true, tag2, done);
+                _upload = UploadRgba(faces, e.Info.MoonRes, true, fullTag, done);
             }
             else { e.MoonLevel = 2; CheckReady(e); }
             return true;

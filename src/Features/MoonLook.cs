@@ -131,8 +131,8 @@ namespace SimpleOrbit.Features
 
             // The generator is seeded only from the name's seed, so a given name always puts the
             // planet in the same heading.
-            var ranger = new Rng(seed ^ 0x2A1E7);
-            float heading = ranger.Range(0f, Mathf.PI * 2f);
+            var rng = new Rng(seed ^ 0x2A1E7);
+            float heading = rng.Range(0f, Mathf.PI * 2f);
             // Fixed 20° elevation. The three components form a unit vector, since cos²p(cos²h +
             // sin²h) + sin²p = 1.
             float pitch = 20f * Mathf.Deg2Rad;

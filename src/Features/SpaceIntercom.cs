@@ -73,7 +73,7 @@ internal static class SpaceIntercom
             var id = speaker.playerClientId >= 0 ? (int)speaker.playerClientId : i;
             seen.Add(id);
 
-            var spekOnWalkie = speaker.speakingToWalkieTalkie && local.holdingWalkieTalkie;
+            var walkieActive = speaker.speakingToWalkieTalkie && local.holdingWalkieTalkie;
             var sp = speaker.transform != null ? speaker.transform.position : speakPosFallback(speaker);
             var speakerInside = OrbitState.IsInsideRoom(sor, sp);
             var speakerDepth = OrbitState.DepthFromDoor(sor, sp);
@@ -81,7 +81,7 @@ internal static class SpaceIntercom
             var clear = LineClear(listenPos, sp);
             _was.TryGetValue(id, out var was);
 
-            var route = SpaceVoiceMath.Route(enabled, inOrbit, localDead, spekOnWalkie,
+            var route = SpaceVoiceMath.Route(enabled, inOrbit, localDead, walkieActive,
                 listenInside, listenDepth,
                 speakerInside, speakerDepth,
                 dist, clear, range, ownBoth, was);

@@ -916,17 +916,17 @@ namespace SimpleOrbit.Features
                 Vector3 aim = new Vector3(ex, ey, ez).normalized;
                 // In moon radii the sphere's center sits at centerDir / sin(size) from the viewer,
                 // because d = R / sin(size). Solving |aim·s − to| = 1 gives s = ti − √rt for the
-                // nearer hit, and servo is the outward surface normal there. When the ray misses
+                // nearer hit, and hitNormal is the outward surface normal there. When the ray misses
                 // (rt ≤ 0), the point facing the viewer is used instead.
                 Vector3 to = centerDir.normalized / Mathf.Sin(size);
                 float ti = Vector3.Dot(aim, to);
                 float rt = ti * ti - (to.sqrMagnitude - 1f);
-                Vector3 servo = rt > 0f ? (aim * (ti - Mathf.Sqrt(rt)) - to).normalized : -centerDir.normalized;
+                Vector3 hitNormal = rt > 0f ? (aim * (ti - Mathf.Sqrt(rt)) - to).normalized : -centerDir.normalized;
                 // Mapped back through dayRot, so the alignment is expressed in the moon's own
                 // frame.
-                Vector3 texToServo = Quaternion.Inverse(dayRot) * servo;
+                Vector3 moonNormal = Quaternion.Inverse(dayRot) * hitNormal;
                 if (_featureTex.sqrMagnitude > 0.5f)
-                    _featureAlign = Quaternion.FromToRotation(_featureTex.normalized, texToServo);
+                    _featureAlign = Quaternion.FromToRotation(_featureTex.normalized, moonNormal);
                 Plugin.Debug("[Space] turned the moon's big crater into view");
             }
             // Multiplied on the right, so the alignment is applied in the moon's frame before

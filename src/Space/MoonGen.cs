@@ -513,14 +513,14 @@ namespace SimpleOrbit.Space
                             {
                                 var ovar = Noise.Perlin(x * 140f + o3, y * 140f + o1, z * 140f + o2, sTrack);
                                 var grain = Noise.Perlin(x * 420f, y * 420f, z * 420f, sTrack + 7);
-                                var invent = Noise.Clamp01(0.5f + 0.55f * ovar + 0.35f * grain * detail + 0.25f * cluster);
-                                var canopy = Rgb.Lerp(p.ForestDark, p.ForestLight, invent);
+                                var tone = Noise.Clamp01(0.5f + 0.55f * ovar + 0.35f * grain * detail + 0.25f * cluster);
+                                var canopy = Rgb.Lerp(p.ForestDark, p.ForestLight, tone);
                                 var ac = Bilerp(coarse[FAc], cw, cx, cy, fx, fyy);
                                 canopy = new Rgb(canopy.R * (1f + 0.25f * ac), canopy.G, canopy.B * (1f - 0.2f * ac));
                                 // At Polar >= 0.6, canopy is dusted with snow, up to 35%.
                                 if (p.Polar >= 0.6f) canopy = Rgb.Lerp(canopy, p.Snow, 0.35f * Noise.Clamp01(0.5f + grain));
                                 col = Rgb.Lerp(col, canopy, cover);
-                                nDot *= 1f - 0.12f * cover * (1f - invent);
+                                nDot *= 1f - 0.12f * cover * (1f - tone);
                             }
                         }
                         var reflect = 0f;

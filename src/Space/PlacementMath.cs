@@ -26,7 +26,7 @@ namespace SimpleOrbit.Space
         {
             // The door direction doesn't need to be unit length. It is normalised after the turn.
             Yaw(doorX, doorZ, azDeg, out float hx, out float hz);
-            float rh = (float)Math.Sqrt((double)(hx * hx + hz * hz));
+            float rh = (float)Math.Sqrt(hx * hx + hz * hz);
             // A zero-length door vector would divide by zero, so it falls back to +Z. That way the
             // result is always a real unit vector.
             if (rh < 1e-6f) { hx = 0f; hz = 1f; rh = 1f; } // never the centre
