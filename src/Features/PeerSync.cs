@@ -33,13 +33,13 @@ namespace SimpleOrbit.Features
         /// </summary>
         private static int MyIdx => OrbitState.Local != null ? (int)OrbitState.Local.playerClientId : -1;
         /// <summary>
-        /// Writes three floats, x then y then z. RV must read them back in the same order.
+        /// Writes three floats, x then y then z. ReadVector must read them back in the same order.
         /// </summary>
-        private static void W(BinaryWriter w, Vector3 v) { w.Write(v.x); w.Write(v.y); w.Write(v.z); }
+        private static void WriteVector(BinaryWriter w, Vector3 v) { w.Write(v.x); w.Write(v.y); w.Write(v.z); }
         /// <summary>
-        /// Reads exactly the 12 bytes that W writes.
+        /// Reads exactly the 12 bytes that WriteVector writes.
         /// </summary>
-        internal static Vector3 RV(BinaryReader r) => new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+        internal static Vector3 ReadVector(BinaryReader r) => new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
 
         // ─── SENDING (modded client only) ─────────────────
         internal static void SendDoor(bool open)
@@ -69,7 +69,7 @@ namespace SimpleOrbit.Features
             // then rounds them to shorts as (pitch, yaw).
             float yaw = pb.localEulerAngles.y, pitch = p.cameraUp;
             // kept per player: a modded client joining later must still be told
-            byte[] c = OrbitNet.Payload(w => { w.Write(idx); w.Write(active); W(w, pos); w.Write(inE); w.Write(inS); w.Write(yaw); w.Write(pitch); });
+            byte[] c = OrbitNet.Payload(w => { w.Write(idx); w.Write(active); WriteVector(w, pos); w.Write(inE); w.Write(inS); w.Write(yaw); w.Write(pitch); });
             // The packet is stored before it is published, so a later joiner gets the same bytes
             // everyone else saw.
             OrbitNet.RememberMask(idx, c);
@@ -89,13 +89,13 @@ namespace SimpleOrbit.Features
         }
 
         internal static void FeedPos(Vector3 pos, bool inE, bool inS, bool exhausted, bool grounded)
-            => Feed(FPos, w => { W(w, pos); w.Write(inE); w.Write(inS); w.Write(exhausted); w.Write(grounded); });
+            => Feed(FPos, w => { WriteVector(w, pos); w.Write(inE); w.Write(inS); w.Write(exhausted); w.Write(grounded); });
 
         internal static void FeedRot(short rot, short yRot)
             => Feed(FRot, w => { w.Write(rot); w.Write(yRot); });
 
         internal static void FeedRotFull(Vector3 eulers, Vector3 cam, bool syncCam)
-            => Feed(FRotFull, w => { W(w, eulers); W(w, cam); w.Write(syncCam); });
+            => Feed(FRotFull, w => { WriteVector(w, eulers); WriteVector(w, cam); w.Write(syncCam); });
 
         internal static void FeedAnim(int state, float speed)
             => Feed(FAnim, w => { w.Write(state); w.Write(speed); });
@@ -120,7 +120,7 @@ namespace SimpleOrbit.Features
         internal static void FeedPhysSet(Vector3 pos, ulong objectId, bool isOverride, bool inE, bool inS)
             => Feed(FPhysSet, w =>
             {
-                W(w, pos);
+                WriteVector(w, pos);
                 w.Write(objectId);
                 w.Write(isOverride);
                 w.Write(inE);
@@ -137,7 +137,7 @@ namespace SimpleOrbit.Features
         internal static void FeedPhysRemove(Vector3 pos, bool removeOverride, bool removeBoth, bool inE, bool inS)
             => Feed(FPhysRemove, w =>
             {
-                W(w, pos);
+                WriteVector(w, pos);
                 w.Write(removeOverride);
                 w.Write(removeBoth);
                 w.Write(inE);

@@ -72,7 +72,7 @@ namespace SimpleOrbit.Features
         internal static void ApplyMask(PlayerControllerB p, BinaryReader r)
         {
             bool active = r.ReadBoolean();
-            Vector3 pos = PeerSync.RV(r);
+            Vector3 pos = PeerSync.ReadVector(r);
             bool inE = r.ReadBoolean(), inS = r.ReadBoolean();
             float yaw = r.ReadSingle(), pitch = r.ReadSingle();
             int idx = (int)p.playerClientId;
@@ -104,7 +104,7 @@ namespace SimpleOrbit.Features
             {
                 case PeerSync.FPos:
                 {
-                    Vector3 pos = PeerSync.RV(r);
+                    Vector3 pos = PeerSync.ReadVector(r);
                     bool inE = r.ReadBoolean(), inS = r.ReadBoolean(), ex = r.ReadBoolean(), gr = r.ReadBoolean();
                     Exec(p, () => p.UpdatePlayerPositionRpc(pos, inE, inS, ex, gr));
                     break;
@@ -117,7 +117,7 @@ namespace SimpleOrbit.Features
                 }
                 case PeerSync.FRotFull:
                 {
-                    Vector3 e = PeerSync.RV(r), cam = PeerSync.RV(r);
+                    Vector3 e = PeerSync.ReadVector(r), cam = PeerSync.ReadVector(r);
                     bool syncCam = r.ReadBoolean();
                     if (syncCam) Exec(p, () => p.UpdatePlayerRotationFullWithCameraClientRpc(e, cam));
                     else Exec(p, () => p.UpdatePlayerRotationFullClientRpc(e));
@@ -149,7 +149,7 @@ namespace SimpleOrbit.Features
                 }
                 case PeerSync.FPhysSet:
                 {
-                    Vector3 pos = PeerSync.RV(r);
+                    Vector3 pos = PeerSync.ReadVector(r);
                     ulong id = r.ReadUInt64();
                     bool ov = r.ReadBoolean();
                     bool inE = r.ReadBoolean(), inS = r.ReadBoolean();
@@ -168,7 +168,7 @@ namespace SimpleOrbit.Features
                 }
                 case PeerSync.FPhysRemove:
                 {
-                    Vector3 pos = PeerSync.RV(r);
+                    Vector3 pos = PeerSync.ReadVector(r);
                     bool ro = r.ReadBoolean(), rb = r.ReadBoolean();
                     bool inE = r.ReadBoolean(), inS = r.ReadBoolean();
                     Exec(p, () => p.RemovePlayerPhysicsParentClientRpc(pos, ro, rb, inE, inS));
