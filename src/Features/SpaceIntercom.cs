@@ -74,7 +74,7 @@ internal static class SpaceIntercom
             seen.Add(id);
 
             var walkieActive = speaker.speakingToWalkieTalkie && local.holdingWalkieTalkie;
-            var sp = speaker.transform != null ? speaker.transform.position : speakPosFallback(speaker);
+            var sp = speaker.transform != null ? speaker.transform.position : SpeakPosFallback(speaker);
             var speakerInside = OrbitState.IsInsideRoom(sor, sp);
             var speakerDepth = OrbitState.DepthFromDoor(sor, sp);
             var dist = Vector3.Distance(listenPos, sp);
@@ -100,7 +100,7 @@ internal static class SpaceIntercom
         }
     }
 
-    private static Vector3 speakPosFallback(PlayerControllerB speaker)
+    private static Vector3 SpeakPosFallback(PlayerControllerB speaker)
     {
         return speaker.currentVoiceChatAudioSource != null
             ? speaker.currentVoiceChatAudioSource.transform.position
